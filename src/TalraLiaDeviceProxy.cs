@@ -446,14 +446,13 @@ namespace TalraLia
 
         public override void Close()
         {
-            conn_alive = false;
-
             if (cthread != null)
             {
                 Thread lastThread = cthread;
                 lastThread.Interrupt();
                 lastThread.Join();
             }
+            conn_alive = false;
 
             if (connect != null)
             {
