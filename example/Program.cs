@@ -3,11 +3,11 @@
 // call into the provider or the device for each command typed, until "quit".
 using System;
 using System.Collections.Generic;
-using System.IO.SensorServices.Rfid.Client;
 using System.Net;
 using System.Security;
 using System.Text.RegularExpressions;
 using Microsoft.SensorServices.Rfid;
+using Microsoft.SensorServices.Rfid.Client;
 using Microsoft.SensorServices.Rfid.Dspi;
 using Microsoft.SensorServices.Rfid.Management;
 

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Reflection;
-using System.IO.SensorServices.Rfid.Client;
+using Microsoft.SensorServices.Rfid.Client;
 using Microsoft.SensorServices.Rfid.Dspi;
 using Microsoft.SensorServices.Rfid.Utilities;
 
@@ -98,7 +98,8 @@ namespace TalraLia
         {
             // With no subscriber the discovery result is dropped silently, so a discovery started
             // before any handler is attached reports nothing.
-            if (this.DiscoveryEvent1 != null)
+            EventHandler<DiscoveryEventArgs> handler = this.DiscoveryEvent1;
+            if (handler != null)
             {
                 // The connection carries this provider's registered name from Init, which lets the
                 // server route later GetDevice calls back here; Notify before Init would pass a
@@ -111,7 +112,7 @@ namespace TalraLia
                 deviceProps[new PropertyKey("General", "Name")] = name;
                 DiscoveryEventArgs eventArgs = new DiscoveryEventArgs(dInfo, deviceProps);
 
-                this.DiscoveryEvent1(this, eventArgs);
+                handler(this, eventArgs);
             }
         }
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.SensorServices.Rfid;
-using System.IO.SensorServices.Rfid.Client;
+using Microsoft.SensorServices.Rfid.Client;
 using Microsoft.SensorServices.Rfid.Dspi;
 using Microsoft.SensorServices.Rfid.Utilities;
 using Microsoft.SensorServices.Rfid.Management;
@@ -220,7 +220,7 @@ namespace TalraLia
                         }
                         retry = false;
                     }
-                    catch (WebException)
+                    catch (Exception ex) when (ex is WebException || ex is IOException || ex is XmlException)
                     {
                         if (evts == null)
                         {
@@ -311,9 +311,22 @@ namespace TalraLia
                 }
                 else
                 {
+                    // A digit left without a pair keeps its own byte, before the character that ends it.
+                    if (nlen > 0)
+                    {
+                        buf[bpos] = (byte)nval;
+                        nval = 0;
+                        nlen = 0;
+                        bpos++;
+                    }
                     buf[bpos] = (byte)tagid[i];
                     bpos++;
                 }
+            }
+            if (nlen > 0)
+            {
+                buf[bpos] = (byte)nval;
+                bpos++;
             }
 
             byte[] b = new byte[bpos];

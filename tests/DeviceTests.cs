@@ -2,10 +2,12 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.IO.SensorServices.Rfid.Client;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Microsoft.SensorServices.Rfid;
+using Microsoft.SensorServices.Rfid.Client;
 using Microsoft.SensorServices.Rfid.Dspi;
 using Xunit;
 using Xunit.Sdk;
@@ -76,6 +78,7 @@ namespace TalraLia.Tests
         {
             server.Apply("tag 1234 locationzone=Dock1 battery=ok");
             server.Apply("tag 77");
+            server.Apply("tag 1-23");
 
             Connect("secret");
 
@@ -87,6 +90,7 @@ namespace TalraLia.Tests
             Assert.Equal("1234", first.VendorSpecificData["tagid"]);
             Assert.Equal("ok", first.VendorSpecificData["battery"]);
             Assert.Equal("no-match", Next<TagReadEvent>().Source);
+            Assert.Equal(new byte[] { 0x01, 0x2D, 0x23 }, Next<TagReadEvent>().TagId);
         }
 
         [Fact]
@@ -145,6 +149,23 @@ namespace TalraLia.Tests
 
             server.Stop();
             Assert.Equal(ErrorCode.CommunicationError, Send(null, new GetTagsCommand()).CommandError.ErrorCode);
+
+            // A server that cuts its document short is a communication error too.
+            TcpListener cutShort = new TcpListener(IPAddress.Loopback, port);
+            cutShort.Start();
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    using (Socket client = cutShort.AcceptSocket())
+                    {
+                        client.Receive(new byte[4096]);
+                        client.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 6\r\n\r\n<tags>"));
+                    }
+                }
+            });
+            Assert.Equal(ErrorCode.CommunicationError, Send(null, new GetTagsCommand()).CommandError.ErrorCode);
+            cutShort.Stop();
             server.Start();
         }
 

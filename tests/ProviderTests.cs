@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO.SensorServices.Rfid.Client;
+using Microsoft.SensorServices.Rfid.Client;
 using Microsoft.SensorServices.Rfid.Dspi;
 using Microsoft.SensorServices.Rfid.Management;
 using Xunit;

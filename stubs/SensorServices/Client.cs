@@ -1,7 +1,7 @@
 // Stand-in for the RFID server host's provider API: how a device is reached and signed in to.
 using System.Security;
 
-namespace System.IO.SensorServices.Rfid.Client
+namespace Microsoft.SensorServices.Rfid.Client
 {
     public abstract class TransportSettings
     {

@@ -3,8 +3,8 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.IO.SensorServices.Rfid.Client;
 using Microsoft.SensorServices.Rfid;
+using Microsoft.SensorServices.Rfid.Client;
 using Microsoft.SensorServices.Rfid.Management;
 using Microsoft.SensorServices.Rfid.Utilities;
 
