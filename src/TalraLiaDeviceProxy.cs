@@ -301,7 +301,8 @@ namespace TalraLia
                 {
                     nval = (nval << 4) + (tagid[i] - '0');
                     nlen++;
-                    if (nlen > 1)
+                    // A digit left without a pair, at the end of its run, keeps its own byte.
+                    if (nlen > 1 || i + 1 == tagid.Length || tagid[i + 1] < '0' || tagid[i + 1] > '9')
                     {
                         buf[bpos] = (byte)nval;
                         nval = 0;
@@ -311,22 +312,9 @@ namespace TalraLia
                 }
                 else
                 {
-                    // A digit left without a pair keeps its own byte, before the character that ends it.
-                    if (nlen > 0)
-                    {
-                        buf[bpos] = (byte)nval;
-                        nval = 0;
-                        nlen = 0;
-                        bpos++;
-                    }
                     buf[bpos] = (byte)tagid[i];
                     bpos++;
                 }
-            }
-            if (nlen > 0)
-            {
-                buf[bpos] = (byte)nval;
-                bpos++;
             }
 
             byte[] b = new byte[bpos];
