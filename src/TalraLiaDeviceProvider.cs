@@ -36,7 +36,7 @@ namespace TalraLia
         }
         #endregion
 
-        private EventHandler<NotificationEventArgs> ProviderNotificationEvent1;
+        private EventHandler<NotificationEventArgs> providerNotificationHandler;
         public override event EventHandler<NotificationEventArgs> ProviderNotificationEvent
         {
             // Synchronized accessors lock on the instance, so subscribing and unsubscribing from
@@ -44,12 +44,12 @@ namespace TalraLia
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                this.ProviderNotificationEvent1 += value;
+                this.providerNotificationHandler += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                this.ProviderNotificationEvent1 -= value;
+                this.providerNotificationHandler -= value;
             }
         }
 
@@ -60,18 +60,18 @@ namespace TalraLia
             throw new RfidProviderException { ErrorCode = ErrorCode.InvalidParameter.ToString() };
         }
 
-        private EventHandler<DiscoveryEventArgs> DiscoveryEvent1;
+        private EventHandler<DiscoveryEventArgs> discoveryHandler;
         public override event EventHandler<DiscoveryEventArgs> DiscoveryEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                this.DiscoveryEvent1 += value;
+                this.discoveryHandler += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                this.DiscoveryEvent1 -= value;
+                this.discoveryHandler -= value;
             }
         }
 
@@ -98,7 +98,7 @@ namespace TalraLia
         {
             // With no subscriber the discovery result is dropped silently, so a discovery started
             // before any handler is attached reports nothing.
-            EventHandler<DiscoveryEventArgs> handler = this.DiscoveryEvent1;
+            EventHandler<DiscoveryEventArgs> handler = this.discoveryHandler;
             if (handler != null)
             {
                 // The connection carries this provider's registered name from Init, which lets the

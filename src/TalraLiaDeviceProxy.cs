@@ -40,8 +40,8 @@ namespace TalraLia
         private AutoResetEvent connect = null;
 
         //Setup event handlers
-        private EventHandler<ResponseEventArgs> d;
-        private EventHandler<NotificationEventArgs> e;
+        private EventHandler<ResponseEventArgs> cmdResponseHandler;
+        private EventHandler<NotificationEventArgs> notificationHandler;
 
         //Internal variables
         private DeviceInformation info;
@@ -226,7 +226,7 @@ namespace TalraLia
                         {
                             if (conn_alive)
                             {
-                                raiseDeviceCommErrorEvent("connection lost - attempting to reconnect");
+                                raiseDeviceCommErrorEvent("connection lost - attempting to recoonect");
                             }
                             conn_alive = false;
                             Thread.Sleep(5000);
@@ -374,9 +374,9 @@ namespace TalraLia
             Notification dnotification = new Notification(vdeEvent);
 
             NotificationEventArgs eventargs = new NotificationEventArgs(dnotification);
-            if (e != null)
+            if (notificationHandler != null)
             {
-                e(this, eventargs);
+                notificationHandler(this, eventargs);
             }
         }
 
@@ -596,7 +596,7 @@ namespace TalraLia
                     break;
             }
 
-            d(this, eventargs);
+            cmdResponseHandler(this, eventargs);
         }
 
         public override void SendMessage(Command command)
@@ -662,12 +662,12 @@ namespace TalraLia
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                d += value;
+                cmdResponseHandler += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                d -= value;
+                cmdResponseHandler -= value;
             }
         }
 
@@ -679,12 +679,12 @@ namespace TalraLia
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                e += value;
+                notificationHandler += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                e -= value;
+                notificationHandler -= value;
             }
         }
 
@@ -695,9 +695,9 @@ namespace TalraLia
         internal void raiseNotificationEvent(NotificationEventArgs args)
         {
             NotificationEventArgs rting_args = RoundTripNotificationArgs(args);
-            if (e != null)
+            if (notificationHandler != null)
             {
-                e(this, rting_args);
+                notificationHandler(this, rting_args);
             }
         } //::RaiseNotificationEvent
 
@@ -910,9 +910,9 @@ namespace TalraLia
 
                 NotificationEventArgs eventargs = new NotificationEventArgs(tagreadnotification);
 
-                if (e != null)
+                if (notificationHandler != null)
                 {
-                    e(this, eventargs);
+                    notificationHandler(this, eventargs);
                 }
             }
         }
@@ -936,9 +936,9 @@ namespace TalraLia
 
             NotificationEventArgs eventargs = new NotificationEventArgs(tagreadnotification);
 
-            if (e != null)
+            if (notificationHandler != null)
             {
-                e(this, eventargs);
+                notificationHandler(this, eventargs);
             }
 
         }
