@@ -92,7 +92,7 @@ namespace TalraLia
                 myCredentialCache.Add(new Uri(url), "Basic", myNetworkCredential);
 
                 bool firsttime = true;
-                for (bool recoonect = true; recoonect; )
+                for (bool reconnect = true; reconnect; )
                 {
                     HttpWebRequest myHttpWebRequest = null;
                     XmlTextReader xreader = null;
@@ -226,7 +226,7 @@ namespace TalraLia
                         {
                             if (conn_alive)
                             {
-                                raiseDeviceCommErrorEvent("connection lost - attempting to recoonect");
+                                raiseDeviceCommErrorEvent("connection lost - attempting to reconnect");
                             }
                             conn_alive = false;
                             Thread.Sleep(5000);
@@ -262,7 +262,7 @@ namespace TalraLia
 
                     // If this is a get tags command, we're done
                     if (evts != null)
-                        recoonect = false;
+                        reconnect = false;
                 }
             }
             catch (ThreadInterruptedException)
