@@ -9,6 +9,7 @@ using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Net;
+using System.Net.Sockets;
 using System.IO;
 using System.Xml;
 using System.Threading;
@@ -220,7 +221,7 @@ namespace TalraLia
                         }
                         retry = false;
                     }
-                    catch (Exception ex) when (ex is WebException || ex is IOException || ex is XmlException)
+                    catch (Exception ex) when (ex is WebException || ex is SocketException || ex is IOException || ex is XmlException)
                     {
                         if (evts == null)
                         {
